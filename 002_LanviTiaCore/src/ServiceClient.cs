@@ -177,6 +177,11 @@ public sealed partial class ServiceClient : IDisposable, IEnrollmentApi
         var v = p.GetString()!; if (v.Length < min || v.Length > max || v.Any(c => c < 32 || c == 127)) { Bad(); } return v;
     }
 
+    /// <summary>
+    /// The element must be an object holding exactly these property names; Check already refused
+    /// repeated names, so the counts can be compared.
+    /// </summary>
+    private static void Exact(JsonElement e, params string[] names) { if (e.ValueKind != JsonValueKind.Object || e.EnumerateObject().Count() != names.Length || e.EnumerateObject().Any(p => !names.Contains(p.Name, StringComparer.Ordinal))) { Bad(); } }
     private static bool Bool(JsonElement e, string key) { var p = e.GetProperty(key); if (p.ValueKind is not (JsonValueKind.True or JsonValueKind.False)) { Bad(); } return p.GetBoolean(); }
     /// <summary>
     /// Negative values are rejected, so every count or revision read here is zero or more.

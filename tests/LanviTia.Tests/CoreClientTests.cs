@@ -1,0 +1,7 @@
+namespace LanviTia.Tests;
+
+public class CoreClientTests
+{
+    [Fact]
+    public void Placeholder() { }
+}
