@@ -24,7 +24,7 @@ static class ConnectionFailure
  /// <summary>
  /// Any enum value not tested here maps to "prepare", so the result is always a key of Stages.
  /// </summary>
- internal static string Stage(ServicePreparationStage step)=>step==ServicePreparationStage.Access?"access":step==ServicePreparationStage.DeviceStore?"device-store":step==ServicePreparationStage.Devices?"devices":step==ServicePreparationStage.Binding?"binding":step==ServicePreparationStage.Profile?"profile":step==ServicePreparationStage.NodeConfirmation?"node-confirmation":step==ServicePreparationStage.ProfileCheck?"profile-check":"prepare";
+ internal static string Stage(ServicePreparationStage step)=>step==ServicePreparationStage.Authorization?"access":step==ServicePreparationStage.DeviceStorage?"device-store":step==ServicePreparationStage.DeviceCatalog?"devices":step==ServicePreparationStage.DeviceBinding?"binding":step==ServicePreparationStage.ProfileRequest?"profile":step==ServicePreparationStage.NodeConfirmation?"node-confirmation":step==ServicePreparationStage.ProfileValidation?"profile-check":"prepare";
  /// <summary>
  /// The stage may be any text. The result has three lines: the message, the stage title and the
  /// code.
@@ -63,7 +63,7 @@ static class ConnectionFailure
   // network-access.
   foreach(var code in new[]{"runtime_channel_closed","runtime_start_failed","runtime_exited"})
    check(Describe(new ServiceException(code),"tunnel-start").Contains("VL/tunnel-start/"+code),"early runtime failure is distinct: "+code);
-  var storage=Describe(new ServiceException("device_storage_error"),Stage(ServicePreparationStage.DeviceStore));
+  var storage=Describe(new ServiceException("device_storage_error"),Stage(ServicePreparationStage.DeviceStorage));
   // The device-store message must keep its "Не удаляйте" wording, so users are not told to delete
   // this computer's keys.
   check(storage.Contains("VL/device-store/device_storage_error")&&storage.Contains("Не удаляйте"),"device storage failure identifies stage without suggesting identity deletion");

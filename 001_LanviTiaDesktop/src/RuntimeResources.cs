@@ -11,6 +11,19 @@ internal static class WindowsServiceIdentity {
 internal static class WindowsRuntimeIdentity {
   internal const string HelperHash =
     "92b2855431c43a4df56a90bc1af8cb380c53fef508d77eefc9daef423a9e51f2";
+  // The published SHA-256 of the wintun.dll build that the installation ships goes here. It is not
+  // known as a fact yet, so this value matches no file and the integrity check refuses.
+  internal const string WintunHash =
+    "0000000000000000000000000000000000000000000000000000000000000000";
+}
+
+/// <summary>
+/// The public key (SubjectPublicKeyInfo, base64) that signs the update manifest: ECDSA P-256 with
+/// SHA-256.
+/// </summary>
+internal static class WindowsUpdateIdentity {
+  internal const string PublicKey =
+    "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEb80KQPHW0HW+KqsulKQEsZiPMX/IfwWoM401Ch0JVSiCNHxMC1yOhGTx1sw4Zww96E0SpaZgDMRC5yk3vsp5Qw==";
 }
 
 internal enum SessionRestoreStatus { Missing, Restored, Retry, Cleared }

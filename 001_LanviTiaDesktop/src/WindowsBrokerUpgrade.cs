@@ -8,10 +8,11 @@ namespace LanviTia.Desktop;
 
 internal static class WindowsBrokerUpgrade {
   /// <summary>
-  /// True only when the service opens with requireTrusted. The handle is disposed immediately.
+  /// True only when the service exists and passes Open's validation; an absent service gives false and
+  /// any other failure throws. The handle is disposed immediately.
   /// </summary>
   internal static bool HasTrustedService() {
-    using ServiceControl? service = ServiceControl.Open(0u, requireTrusted: true);
+    using ServiceControl? service = ServiceControl.Open(0u, missingAllowed: true);
     return service is not null;
   }
 
@@ -29,7 +30,7 @@ internal static class WindowsBrokerUpgrade {
   internal static ProcessStartInfo LegacyStartInfo(LaunchPlan plan, int parent) {
     // Rejects a service plan, a parent id of zero or less, or a pipe not matching the pattern. \A
     // and \z anchor the whole string, so a trailing newline fails where $ would let it through.
-    if (plan.Service || parent <= 0 || !Regex.IsMatch(plan.Pipe, "\\AVLock-[0-9a-f]{32}\\z"))
+    if (plan.Service || parent <= 0 || !Regex.IsMatch(plan.Pipe, "\\ALanviTia-[0-9a-f]{32}\\z"))
       throw new ServiceException("broker_identity_error");
     return new(InstalledPaths.Desktop) {
       UseShellExecute = true,
@@ -49,7 +50,7 @@ internal static class WindowsBrokerUpgrade {
       using Process? process = await Task.Run(() => Process.Start(LegacyStartInfo(plan, Environment.ProcessId))
         ?? throw new ServiceException("broker_start_failed")).ConfigureAwait(false);
       // Only the pid and path are returned. The Process handle is disposed when this returns.
-      return new ProcessIdentity(process.Id, InstalledPaths.Desktop);
+      return new ProcessIdentity(process.Id, InstalledPaths.Desktop, false, null, false);
     } catch (Win32Exception error) when (error.NativeErrorCode == 1223) {
       throw new OperationCanceledException("Windows permission cancelled", error, ct);
     }

@@ -29,7 +29,7 @@ public static class WindowsTunnelBroker
         // The service form is mode, data pipe, parent id, parent creation time and service id. The
         // tunnel form is mode, pipe name and parent id.
         if (args.Length != (fromService ? 5 : 3)
-            || (fromService ? !ServiceProtocol.DataPipe(args[1]) : !Regex.IsMatch(args[1], @"\AVLock-[0-9a-f]{32}\z"))
+            || (fromService ? !ServiceProtocol.DataPipe(args[1]) : !Regex.IsMatch(args[1], @"\ALanviTia-[0-9a-f]{32}\z"))
             || !int.TryParse(args[2], out var parentId) || parentId <= 0) return true;
         long created = 0;
         // A service broker must run as SYSTEM and must be given a positive creation time and a
@@ -39,7 +39,7 @@ public static class WindowsTunnelBroker
         try
         {
             PipeIdentity.CheckExecutable(parentId);
-            using var identity = fromService ? new ProcessIdentity(parentId, InstalledPaths.Desktop, false, allowService: true) : null;
+            using var identity = fromService ? new ProcessIdentity(parentId, InstalledPaths.Desktop, false, null) : null;
             // The creation time ties the id to the process seen at launch. A different process
             // that now holds the same id would not match.
             if (fromService && (identity!.Created != created || identity.Exited)) return true;

@@ -185,8 +185,8 @@ public sealed class WindowsTunnelController :IAsyncDisposable
         return new
         {
             id = Guid.NewGuid().ToString("N"),
-            cmd = "config",
-            profile = payload,
+            op = "config",
+            config = payload,
         };
     }
 
@@ -199,7 +199,7 @@ public sealed class WindowsTunnelController :IAsyncDisposable
             return await Request(new
             {
                 id = Guid.NewGuid().ToString("N"),
-                cmd = "status",
+                op = "status",
             }, ct).ConfigureAwait(false);
         }
         finally
@@ -226,7 +226,7 @@ public sealed class WindowsTunnelController :IAsyncDisposable
             try
             {
                 await PipeIdentity.SendAsync(channel, JsonSerializer.SerializeToUtf8Bytes(
-                    new { id, cmd = "probe" }), deadline.Token)
+                    new { id, op = "probe" }), deadline.Token)
                     .ConfigureAwait(false);
                 var response = await PipeIdentity
                     .ReadLineAsync(channel, 4096, deadline.Token)
@@ -317,7 +317,7 @@ public sealed class WindowsTunnelController :IAsyncDisposable
             var status = await Request(new
             {
                 id = Guid.NewGuid().ToString("N"),
-                cmd = "renew",
+                op = "renew",
                 expires_at = lease.ExpiresAt.ToUniversalTime().ToString("O"),
             }, ct).ConfigureAwait(false);
             // Updated only once the broker acknowledged the new expiry; a failed request leaves
@@ -345,7 +345,7 @@ public sealed class WindowsTunnelController :IAsyncDisposable
                     await Request(new
                     {
                         id = Guid.NewGuid().ToString("N"),
-                        cmd = "stop",
+                        op = "stop",
                     }, ct, TunnelTimeouts.Stop).ConfigureAwait(false);
                 }
                 finally

@@ -190,9 +190,8 @@ internal static class ServiceProtocol
     internal static bool DataPipe(string? value)=>value!=null&&value.StartsWith(Prefix,StringComparison.Ordinal)&&Id(value.Substring(Prefix.Length));
     internal static string ParseStart(string? line)
     {
-        // 14 is the length of "LANVITIA/1 START ".
-        if(line==null||!line.StartsWith("LANVITIA/1 START ",StringComparison.Ordinal)||!Id(line.Substring(14)))throw new InvalidDataException();
-        string name=Prefix+line.Substring(14);return name;
+        if(line==null||!line.StartsWith("LANVITIA/1 START ",StringComparison.Ordinal)||!Id(line.Substring("LANVITIA/1 START ".Length)))throw new InvalidDataException();
+        string name=Prefix+line.Substring("LANVITIA/1 START ".Length);return name;
     }
     internal static string Start(string name)
     {
@@ -202,7 +201,7 @@ internal static class ServiceProtocol
     internal static LaunchIdentity ParseLaunch(string? line)
     {
         if(line==null||!line.StartsWith("LANVITIA/1 OK ",StringComparison.Ordinal))throw new InvalidDataException();
-        string[] parts=line.Substring(11).Split(' ');
+        string[] parts=line.Substring("LANVITIA/1 OK ".Length).Split(' ');
         // Comparing against the rebuilt line rejects forms that still parse. For example "LANVITIA/1
         // OK 0042 7" parses pid 42 but rebuilds as "LANVITIA/1 OK 42 7", so it fails.
         if(parts.Length!=2||!int.TryParse(parts[0],NumberStyles.None,CultureInfo.InvariantCulture,out int pid)||pid<=0||!long.TryParse(parts[1],NumberStyles.None,CultureInfo.InvariantCulture,out long created)||created<=0||line!="LANVITIA/1 OK "+pid.ToString(CultureInfo.InvariantCulture)+" "+created.ToString(CultureInfo.InvariantCulture))throw new InvalidDataException();
