@@ -16,6 +16,7 @@ sealed class CoreControlService : HttpMessageHandler
     public readonly Dictionary<string, Action<JsonNode>> Tamper = new();
     public readonly Dictionary<string, (int, JsonNode)> Override = new();
     public Uri? FinalUri;
+    public JsonNode? LastBody;
     sealed record Account(string Id, string Email, string Password, string Status, int Limit, string? Expires);
     readonly List<Account> accounts = new() { new("acct_paid", "paid@example.test", "paid-password", "approved", 2, Expiry) };
     readonly Dictionary<string, Account> sessions = new();
@@ -29,7 +30,7 @@ sealed class CoreControlService : HttpMessageHandler
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
     {
         var route = request.Method + " " + request.RequestUri!.AbsolutePath; Seen.Add(route);
-        var body = request.Content is null ? null : JsonNode.Parse(await request.Content.ReadAsStringAsync(ct));
+        var body = LastBody = request.Content is null ? null : JsonNode.Parse(await request.Content.ReadAsStringAsync(ct));
         var (status, reply) = Override.TryGetValue(route, out var o) ? o : Answer(route, request, body);
         if (reply is not null && Tamper.TryGetValue(route, out var edit)) { edit(reply); }
         if (FinalUri is not null) { request.RequestUri = FinalUri; }
@@ -53,6 +54,8 @@ sealed class CoreControlService : HttpMessageHandler
             case "GET /v1/nodes": return (200, new JsonObject { ["nodes"] = new JsonArray(Node(0, null), Node(1, "2029-05-01T10:00:00Z")) });
             case "GET /v1/vlook": return (200, VLook(null));
             case "POST /v1/vlook/begin": generation ??= "gen_1"; return (200, VLook("ABCDEFG2"));
+            case "POST /v1/vlook/poll" or "POST /v1/vlook/check": return (200, VLook(null));
+            case "POST /v1/vlook/unlink" when (string?)b!["generation"] == generation: generation = null; return (200, VLook(null));
         }
         if (me.Status != "approved") { return Error(403, "forbidden"); }
         if (route == "GET /v1/devices")
@@ -155,6 +158,22 @@ public class CoreClientTests : IDisposable
         Assert.Equal(("pending", "ABCDEFG2"), (begun.State, begun.Code));
         var later = await client.VLookGetAsync(token);
         Assert.Equal(("pending", "", begun.Generation), (later.State, later.Code, later.Generation));
+        Assert.Equal("pending", (await client.VLookPollAsync(token)).State);
+        Assert.Equal("pending", (await client.VLookCheckAsync(token)).State);
+        Assert.Equal("unlinked", (await client.VLookUnlinkAsync(token, begun.Generation!)).State);
+    }
+
+    /// <summary>The claim is a hash of the installation id, whatever its spelling; an empty id has no claim.</summary>
+    [Fact]
+    public async Task TrialRegistrationSendsTheDeviceClaim()
+    {
+        var claim = TrialDeviceClaim.Create(() => "6f9619ff-8b86-d011-b42d-00cf4fc964ff");
+        Assert.Equal(claim, TrialDeviceClaim.Create(() => "{6F9619FF-8B86-D011-B42D-00CF4FC964FF}"));
+        Assert.Equal("trial_device_unavailable", Assert.Throws<ServiceException>(() => TrialDeviceClaim.Create(() => Guid.Empty.ToString())).Code);
+        var account = await client.RegisterWithTrialAsync("trial@example.test", "trial-password".ToCharArray(), "WINTER-24", claim);
+        Assert.Equal("pending", account.Status);
+        Assert.Equal(("WINTER-24", claim), ((string?)service.LastBody!["trial_code"], (string?)service.LastBody["device_claim"]));
+        Assert.Equal("trial_invalid", await Code(() => client.RegisterWithTrialAsync("t2@example.test", "trial-password".ToCharArray(), "WINTER-24", "not-a-claim")));
     }
 
     [Fact]

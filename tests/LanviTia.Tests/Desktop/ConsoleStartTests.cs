@@ -75,4 +75,14 @@ public class ConsoleStartTests : IDisposable
         Assert.Contains("VL/access/unauthorized", text);
         Assert.DoesNotContain("POST /v1/auth/logout", service.Seen);
     }
+
+    /// <summary>The ping label's bands: under 100 ms good, up to 200 middling, above slow, none without a reply.</summary>
+    [Fact]
+    public void NodeRowPingLabels()
+    {
+        var row = new NodeRow(new ServiceNode("n", "ZZ", "Test", "198.51.100.7:51820", CoreControlService.Hex(), "published", 1, true, null));
+        Assert.Equal("ZZ · Test", row.Title);
+        var labels = new long?[] { 99, 100, 200, 201, null }.Select(ms => { row.SetPing(ms); return (row.PingLabel, row.PingBrush); });
+        Assert.Equal(new[] { ("●  99 мс · хорошо", "#55D99B"), ("●  100 мс · средне", "#F2AD56"), ("●  200 мс · средне", "#F2AD56"), ("●  201 мс · медленно", "#EF727C"), ("○  Нет ответа", "#EF727C") }, labels);
+    }
 }
