@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Security.Cryptography;
 using LanviTia.Core;
@@ -12,23 +13,26 @@ internal static class DesktopConsole
 {
     /// <summary>
     /// Checks the signed manifest; a newer version is offered through the update handoff, which
-    /// asks Windows for consent. A failed check is one line, and the start goes on.
+    /// asks Windows for consent. A failed check is one line, and the start goes on. True when the
+    /// handoff started: the worker waits for this process to exit.
     /// </summary>
-    internal static async Task OfferUpdateAsync(WindowsUpdateClient updates, TextReader input, TextWriter output)
+    internal static async Task<bool> OfferUpdateAsync(WindowsUpdateClient updates, TextReader input, TextWriter output)
     {
         try
         {
             var (manifest, json) = await updates.CheckAsync().ConfigureAwait(false);
-            if (manifest.VersionCode <= Program.VersionCode) return;
+            if (manifest.VersionCode <= Program.VersionCode) return false;
             output.WriteLine($"Доступно обновление {manifest.Version}:\n{manifest.ReleaseNotes}");
             output.Write("Установить сейчас? [y/N] ");
-            if (input.ReadLine()?.Trim() is not ("y" or "Y")) return;
-            using var _ = Process.Start(WindowsUpdateHandoff.StageStartInfo(Guid.NewGuid().ToString("N"),
+            if (input.ReadLine()?.Trim() is not ("y" or "Y")) return false;
+            using var stage = Process.Start(WindowsUpdateHandoff.StageStartInfo(Guid.NewGuid().ToString("N"),
                 Convert.ToHexStringLower(SHA256.HashData(json)), Environment.ProcessId, false));
+            return stage is not null;
         }
         catch (Exception error)
         {
             output.WriteLine("Не удалось проверить обновления: " + (error is ServiceException service ? service.Code : error.GetType().Name));
+            return false;
         }
     }
 
@@ -84,7 +88,8 @@ internal static class DesktopConsole
         }
         catch (Exception error)
         {
-            output.WriteLine(ConnectionFailure.Describe(error, stage));
+            // A cancelled consent prompt comes wrapped in an OperationCanceledException.
+            output.WriteLine(ConnectionFailure.Describe(error is OperationCanceledException { InnerException: Win32Exception consent } ? consent : error, stage));
             return 1;
         }
         finally

@@ -30,7 +30,7 @@ internal static class Program {
       if (args.Length == 0) {
         using (var updates = new WindowsUpdateClient(Convert.FromBase64String(WindowsUpdateIdentity.PublicKey),
                                                      VersionCode, Version))
-          await DesktopConsole.OfferUpdateAsync(updates, Console.In, Console.Out);
+          if (await DesktopConsole.OfferUpdateAsync(updates, Console.In, Console.Out)) return 0;
         return await DesktopConsole.RunAsync(runtime,
           Environment.GetEnvironmentVariable("LANVITIA_ORIGIN") ?? ServiceOrigins.Transport, Console.In, Console.Out);
       }

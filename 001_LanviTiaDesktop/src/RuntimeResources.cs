@@ -11,10 +11,8 @@ internal static class WindowsServiceIdentity {
 internal static class WindowsRuntimeIdentity {
   internal const string HelperHash =
     "92b2855431c43a4df56a90bc1af8cb380c53fef508d77eefc9daef423a9e51f2";
-  // The published SHA-256 of the wintun.dll build that the installation ships goes here. It is not
-  // known as a fact yet, so this value matches no file and the integrity check refuses.
   internal const string WintunHash =
-    "0000000000000000000000000000000000000000000000000000000000000000";
+    "e5da8447dc2c320edc0fc52fa01885c103de8c118481f683643cacc3220dafce";
 }
 
 /// <summary>

@@ -95,7 +95,8 @@ internal sealed class WindowsServiceUpdate {
 
   /// <summary>
   /// The exit code of binary with one argument; a start failure or timeout is -1, after the
-  /// process tree is killed. StopAndWait inside --stop waits up to 250 s, hence 300 s.
+  /// process tree is killed and its exit awaited (up to 30 s). StopAndWait inside --stop waits up
+  /// to 250 s, hence 300 s.
   /// </summary>
   private static int Run(string binary, string argument, int milliseconds = 300000) {
     try {
@@ -107,6 +108,7 @@ internal sealed class WindowsServiceUpdate {
       }) ?? throw new InvalidOperationException();
       if (process.WaitForExit(milliseconds)) return process.ExitCode;
       try { process.Kill(entireProcessTree: true); } catch {}
+      process.WaitForExit(30000);
       return -1;
     } catch {
       return -1;

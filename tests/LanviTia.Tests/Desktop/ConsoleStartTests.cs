@@ -76,6 +76,22 @@ public class ConsoleStartTests : IDisposable
         Assert.DoesNotContain("POST /v1/auth/logout", service.Seen);
     }
 
+    /// <summary>A cancelled Windows consent arrives wrapped in an OperationCanceledException; the console shows its own code.</summary>
+    [Fact]
+    public async Task CancelledConsentIsPermissionCancelled()
+    {
+        var (code, text) = await Run(runtime, service, "paid@example.test\npaid-password\n1\n", new ConsentCancelledStore());
+        Assert.Equal(1, code);
+        Assert.Contains("VL/device-store/permission_cancelled", text);
+    }
+
+    sealed class ConsentCancelledStore : IDeviceStateStore
+    {
+        public Task<DeviceState> LoadOrCreateAsync(string origin, string accountId, CancellationToken cancellationToken) =>
+            throw new OperationCanceledException("Windows permission cancelled", new System.ComponentModel.Win32Exception(1223));
+        public Task SaveAsync(string origin, string accountId, DeviceState state, CancellationToken cancellationToken) => Task.CompletedTask;
+    }
+
     /// <summary>The ping label's bands: under 100 ms good, up to 200 middling, above slow, none without a reply.</summary>
     [Fact]
     public void NodeRowPingLabels()
