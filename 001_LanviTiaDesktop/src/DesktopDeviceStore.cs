@@ -27,11 +27,11 @@ internal sealed class DesktopDeviceStore(WindowsRuntimeFiles runtime, string? fo
             try
             {
                 using var document = JsonDocument.Parse(await File.ReadAllBytesAsync(path, cancellationToken).ConfigureAwait(false));
-                var root = document.RootElement;
-                var pending = root.GetProperty("pending_operations").EnumerateObject()
+                var saved = document.RootElement;
+                var pending = saved.GetProperty("pending_operations").EnumerateObject()
                     .ToDictionary(x => x.Name, x => x.Value.GetString()!, StringComparer.Ordinal);
-                return new DeviceState(root.GetProperty("device_id").GetString()!, root.GetProperty("private_key").GetString()!,
-                    root.GetProperty("public_key").GetString()!, pending);
+                return new DeviceState(saved.GetProperty("device_id").GetString()!, saved.GetProperty("private_key").GetString()!,
+                    saved.GetProperty("public_key").GetString()!, pending);
             }
             catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { throw; }
             catch { throw new ServiceException("device_storage_error"); }

@@ -1,9 +1,7 @@
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.InteropServices;
-using System.Security.AccessControl;
 using System.Security.Cryptography;
-using System.Security.Principal;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Microsoft.Win32.SafeHandles;
@@ -17,11 +15,6 @@ namespace LanviTia.Desktop;
 /// to be writable only by trusted SIDs.
 /// </summary>
 public sealed class WindowsRuntimeFiles {
-  /// <summary>
-  /// CheckEntry fails on any allow rule for an untrusted SID that has any of these rights bits set.
-  /// </summary>
-  private const long WriteAuthorityMask = 0x500D0156;
-
   private readonly string helperHash;
   private readonly string wintunHash;
 
@@ -152,64 +145,21 @@ public sealed class WindowsRuntimeFiles {
 
   public void RequireTrustedInstall() {
     try {
-    string programFiles = Path.GetFullPath(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
-    string appRoot = Path.Combine(programFiles, "LanviTia");
-    string root = Path.Combine(appRoot, "App");
     // Require the ordinary Program Files\LanviTia\App layout. A loose directory must
     // never inherit bootstrap authority from an installation root above it.
     if (!string.Equals(Path.TrimEndingDirectorySeparator(Path.GetFullPath(AppContext.BaseDirectory)),
-        root, StringComparison.OrdinalIgnoreCase)) throw new Exception();
-    // The three roots are checked themselves. The walk below covers only their descendants.
-    CheckEntry(new DirectoryInfo(programFiles));
-    CheckEntry(new DirectoryInfo(appRoot));
-    CheckEntry(new DirectoryInfo(root));
-    var pending = new Stack<DirectoryInfo>(); pending.Push(new DirectoryInfo(root));
-    int seen = 0;
-    // The walk is iterative, and a total cap of 4096 entries bounds the work.
-    while (pending.Count > 0) foreach (FileSystemInfo i in pending.Pop().EnumerateFileSystemInfos()) {
-      if (++seen > 4096) throw new Exception();
-      CheckEntry(i);
-      if (i is DirectoryInfo d) pending.Push(d);
-      else if (i is FileInfo file) CheckNoHardlinks(file.FullName);
-      else throw new Exception();
-    }
+        InstalledPaths.App, StringComparison.OrdinalIgnoreCase)) throw new Exception();
+    // The same tree walk as the service's start: the three roots, then everything below App.
+    InstalledPaths.CheckTree(default);
     // Hashes are checked last, only after the whole tree passes.
     Verify();
     } catch { throw new ServiceException("untrusted_install"); }
   }
 
-  private static void CheckEntry(FileSystemInfo entry) {
-    // Refresh makes existence and attributes reflect disk now rather than state cached during
-    // enumeration.
-    entry.Refresh();
-    if (!entry.Exists || (entry.Attributes & FileAttributes.ReparsePoint) != 0) throw new Exception();
-    FileSystemSecurity security = entry is DirectoryInfo directory
-      ? directory.GetAccessControl(AccessControlSections.Owner | AccessControlSections.Access)
-      : ((FileInfo)entry).GetAccessControl(AccessControlSections.Owner | AccessControlSections.Access);
-    string owner = (security.GetOwner(typeof(SecurityIdentifier)) as SecurityIdentifier)?.Value
-      ?? throw new Exception();
-    if (!TrustedWriter(owner)) throw new Exception();
-    // Inherited rules are included. Inherit-only rules are skipped because they do not apply to
-    // this object itself, and deny rules are not considered.
-    foreach (FileSystemAccessRule rule in security.GetAccessRules(true, true, typeof(SecurityIdentifier)))
-      if (rule.AccessControlType == AccessControlType.Allow
-          && (rule.PropagationFlags & PropagationFlags.InheritOnly) == 0
-          && !TrustedWriter(((SecurityIdentifier)rule.IdentityReference).Value)
-          && ((long)rule.FileSystemRights & WriteAuthorityMask) != 0) throw new Exception();
-  }
+  // The entry and link checks are the service's own (InstalledPaths), shared with the desktop.
+  private static void CheckEntry(FileSystemInfo entry) => InstalledPaths.CheckEntry(entry);
 
-  private static bool TrustedWriter(string sid) =>
-    // Inherited ACLs contain SIDs (not names) in other languages/hosted agents. Only protocol/system
-    // writers are allowed; ordinary users/Authenticated Users writability blocks host-code authority.
-    sid is "S-1-5-18" or "S-1-5-32-544" or "S-1-5-80-956008885-3418522649-1831038044-1853292631-2271478464";
-
-  private static void CheckNoHardlinks(string path) {
-    using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
-    // A link count above 1 means the same data is reachable by another path. 0x400 is the same bit
-    // as FileAttributes.ReparsePoint.
-    if (!GetFileInformationByHandle(stream.SafeFileHandle, out FileInformation info)
-        || info.NumberOfLinks != 1 || (info.Attributes & 0x400) != 0) throw new Exception();
-  }
+  private static void CheckNoHardlinks(string path) => InstalledPaths.CheckNoHardlinks(path);
 
   // Protected by the already-trusted, non-traversable updater object. No
   // per-split launch can create or move this global lock after an admin swap.

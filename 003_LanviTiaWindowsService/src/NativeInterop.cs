@@ -99,10 +99,13 @@ internal static class NativePipe {
  }
 }
 
+/// <summary>
+/// The installed App folder and the checks of its tree, which the service and the desktop's
+/// WindowsRuntimeFiles both make.
+/// </summary>
 internal static class InstalledPaths {
  /// <summary>
- /// Same rights mask as the desktop's WindowsRuntimeFiles.CheckEntry: any of these bits granted to
- /// an untrusted SID means it can write.
+ /// CheckEntry fails on any allow rule for an untrusted SID that has any of these rights bits set.
  /// </summary>
  const long WriteAuthorityMask=0x500D0156;
  // BY_HANDLE_FILE_INFORMATION; each FILETIME is two DWORDs, so no 8-byte alignment applies.
@@ -131,7 +134,7 @@ internal static class InstalledPaths {
    else throw new InvalidDataException();
   }
  }
- static void CheckEntry(FileSystemInfo entry){
+ internal static void CheckEntry(FileSystemInfo entry){
   // Refresh reads existence and attributes from disk now, not from the enumeration.
   entry.Refresh();
   if(!entry.Exists || (entry.Attributes&FileAttributes.ReparsePoint)!=0) throw new UnauthorizedAccessException();
@@ -148,13 +151,13 @@ internal static class InstalledPaths {
     && !TrustedWriter(rule.IdentityReference.Value) && ((long)rule.FileSystemRights&WriteAuthorityMask)!=0) throw new UnauthorizedAccessException();
  }
  /// <summary>
- /// SYSTEM, Administrators and TrustedInstaller (which owns Program Files itself), as on the
- /// desktop side.
+ /// SYSTEM, Administrators and TrustedInstaller (which owns Program Files itself), by SID, since
+ /// names differ between languages.
  /// </summary>
  static bool TrustedWriter(string sid){
   return sid=="S-1-5-18" || sid=="S-1-5-32-544" || sid=="S-1-5-80-956008885-3418522649-1831038044-1853292631-2271478464";
  }
- static void CheckNoHardlinks(string path){
+ internal static void CheckNoHardlinks(string path){
   // More than one link means the same data is reachable by another path; 0x400 is a reparse point.
   using(var stream=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.Read)){
    FileInformation info;
