@@ -252,6 +252,10 @@ public sealed class WindowsRuntimeFiles {
     var programFiles = new DirectoryInfo(Path.GetFullPath(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles)));
     var appRoot = new DirectoryInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "LanviTia"));
     CheckEntry(programFiles); CheckEntry(appRoot);
+    // Every ancestor between the directory and the app root too; outside the root this reaches the
+    // volume root, so a user-writable ancestor fails either way.
+    for (DirectoryInfo? i = new DirectoryInfo(Path.GetFullPath(directory)).Parent; i is not null
+        && !string.Equals(i.FullName, appRoot.FullName, StringComparison.OrdinalIgnoreCase); i = i.Parent) CheckEntry(i);
     var pending = new Stack<DirectoryInfo>(); pending.Push(new DirectoryInfo(directory));
     int seen = 0;
     while (pending.Count > 0) {

@@ -61,7 +61,8 @@ public sealed class WindowsTunnelController :IAsyncDisposable
             var plan = WindowsBrokerUpgrade.Plan(
                 WindowsBrokerUpgrade.HasTrustedService);
             var name = plan.Pipe;
-            var currentSid = System.Security.Principal.WindowsIdentity.GetCurrent().User?.Value
+            using var identity = System.Security.Principal.WindowsIdentity.GetCurrent();
+            var currentSid = identity.User?.Value
                 ?? throw new ServiceException("service_identity_error");
             // The service broker gets a pipe whose security names the current user's SID; the
             // legacy path relies on CurrentUserOnly. Both allow a single instance with 16 KiB

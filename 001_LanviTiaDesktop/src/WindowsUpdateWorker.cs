@@ -58,13 +58,13 @@ public static class WindowsUpdateWorker {
                                                   expectedEnvelopeSha256);
         if (manifest.VersionCode <= currentCode)
           throw new ServiceException("update_not_newer");
-        targetVersion = manifest.Version;
         if (Environment.OSVersion.Version.Build < manifest.MinOsBuild)
           throw new ServiceException("update_not_supported");
         // The signed manifest replaces the unverified one, so the download and target version come
         // from what the signature covers.
         manifest = WindowsUpdateManifest.Verify(envelope, publicSpki,
                                                 currentCode, currentVersion);
+        targetVersion = manifest.Version;
         // CreateNew fails if package.zip already exists, and the freshly named stage directory
         // should never contain it.
         using (var output = new FileStream(zip,

@@ -284,7 +284,7 @@ public sealed partial class ServiceClient : IDisposable, IEnrollmentApi
         var devices = new List<ServiceDeviceSlot>(); var ids = new HashSet<string>(); var keys = new HashSet<string>();
         // A slot with both an id and a key must be used, valid and unique in both. Otherwise id
         // and key must both be empty. A used slot with an empty id or key is kept as given.
-        foreach (var e in slots.EnumerateArray()) { Exact(e, "Used", "DeviceID", "PublicKey"); var used = Bool(e, "Used"); var id = String(e, "DeviceID", 0, 128); var key = String(e, "PublicKey", 0, 64); if (used && id.Length > 0 && key.Length > 0) { if (!Id.IsMatch(id) || !ValidKey(key) || devices.Count >= limit || !ids.Add(id) || !keys.Add(key)) { Bad(); } } else if (id.Length > 0 || key.Length > 0) { Bad(); } devices.Add(new ServiceDeviceSlot(used, id, key)); }
+        foreach (var e in slots.EnumerateArray()) { Exact(e, "Used", "DeviceID", "PublicKey"); var used = Bool(e, "Used"); var id = String(e, "DeviceID", 0, 128); var key = String(e, "PublicKey", 0, 64); if (used && id.Length > 0 && key.Length > 0) { if (!Id.IsMatch(id) || !ValidKey(key) || ids.Count >= limit || !ids.Add(id) || !keys.Add(key)) { Bad(); } } else if (id.Length > 0 || key.Length > 0) { Bad(); } devices.Add(new ServiceDeviceSlot(used, id, key)); }
         return new ServiceDevices(Long(root, "Revision"), (int)status, (int)limit, GoTime(entitlement, "ExpiresAt"), devices, GoTime(root, "NextReplacementAt"), GoTime(root, "LastMutationAt"));
     }
     private static DateTimeOffset? GoTime(JsonElement e, string key) { var t = NullableTime(e, key); return t == DateTimeOffset.MinValue ? null : t; }

@@ -134,6 +134,9 @@ public class CoreClientTests : IDisposable
         Assert.Equal((before.Revision + 1, "dev_1"), (receipt.Revision, receipt.DeviceId));
         var after = await client.DevicesAsync(token);
         Assert.Equal(new ServiceDeviceSlot(true, "dev_1", key), after.Slots[1]);
+        // A limit of 1 caps bound devices, not slot positions: one device in slot 1 still fits.
+        service.Tamper["GET /v1/devices"] = body => body["Entitlement"]!["DeviceLimit"] = 1;
+        Assert.Equal(1, (await client.DevicesAsync(token)).DeviceLimit);
     }
 
     [Fact]
