@@ -122,13 +122,6 @@ internal static class WindowsUpdateHandoff {
     }
     await WindowsUpdateWorker.RunAsync(runtime, Convert.FromBase64String(WindowsUpdateIdentity.PublicKey),
                                        currentCode, currentVersion, command.ManifestHash);
-    bool elevated = new WindowsPrincipal(WindowsIdentity.GetCurrent())
-      .IsInRole(WindowsBuiltInRole.Administrator);
-    if (AutoRestartClient(elevated))
-      using (Process.Start(new ProcessStartInfo(InstalledPaths.Desktop) {
-        UseShellExecute = false,
-        WorkingDirectory = Path.GetDirectoryName(InstalledPaths.Desktop)
-      })) {}
   }
 
   /// <summary>

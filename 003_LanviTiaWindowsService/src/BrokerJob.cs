@@ -69,7 +69,7 @@ internal sealed class BrokerJob : IDisposable {
    // The broker runs with this service's own SYSTEM token. Its process DACL gives Builtin Users
    // 0x00101000 (SYNCHRONIZE plus limited query), as AllowQueryOfOwnService does for the service,
    // so the desktop can check its image and creation time.
-   using(SecurityDescriptor sd=new SecurityDescriptor("D:P(A;;GA;;;SY)(A;;GA;;;BA)(A;;0x00101000;;;BU)")){
+   using(SecurityDescriptor sd=new SecurityDescriptor(ProcessIdentity.QueryableByUsers)){
     SecurityAttributes sa=SecurityAttributes.From(sd);
     // CREATE_NO_WINDOW (0x08000000) | CREATE_SUSPENDED (4): it runs nothing before it is in the job.
     if(!CreateProcessW(InstalledPaths.Desktop,command,ref sa,IntPtr.Zero,false,0x08000000|0x00000004,IntPtr.Zero,InstalledPaths.App,ref startup,out info)) throw new Win32Exception();
@@ -113,24 +113,22 @@ internal sealed class BrokerJob : IDisposable {
  internal void RequestStop(){ stop.Signal(); }
  internal void ForceStop(){ if(!TerminateJobObject(job,1)) throw new Win32Exception(); }
  internal bool Wait(int milliseconds){ return broker.Wait(milliseconds); }
- internal bool CleanupAndWait(int milliseconds){
-  Stopwatch sw=Stopwatch.StartNew();
-  while(true){
-   if(Empty(job)) return true;
-   if(sw.ElapsedMilliseconds>=milliseconds) return false;
-   Thread.Sleep(50);
-  }
- }
+ internal bool CleanupAndWait(int milliseconds){ return Poll(()=>Empty(job),milliseconds); }
  internal static bool WaitForQuarantine(int milliseconds){
-  Stopwatch sw=Stopwatch.StartNew();
-  while(true){
+  return Poll(()=>{
    lock(quarantine){
     for(int i=quarantine.Count-1;i>=0;i--) if(Empty(quarantine[i])){ quarantine[i].Dispose(); quarantine.RemoveAt(i); }
-    if(quarantine.Count==0) return true;
+    return quarantine.Count==0;
    }
+  },milliseconds);
+ }
+ static bool Poll(Func<bool> done,int milliseconds){
+  Stopwatch sw=Stopwatch.StartNew();
+  while(!done()){
    if(sw.ElapsedMilliseconds>=milliseconds) return false;
    Thread.Sleep(50);
   }
+  return true;
  }
  public void Dispose(){
   if(disposed) return;

@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
-using System.IO.Pipes;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Reflection;
@@ -39,11 +38,12 @@ internal sealed class ProcessIdentity : IDisposable {
  static extern IntPtr GetCurrentProcess();
  [DllImport("advapi32.dll", SetLastError=true)]
  static extern bool SetKernelObjectSecurity(IntPtr handle, uint information, IntPtr descriptor);
+ internal const string QueryableByUsers="D:P(A;;GA;;;SY)(A;;GA;;;BA)(A;;0x00101000;;;BU)";
  internal static void AllowQueryOfOwnService(){
   if(!WindowsIdentity.GetCurrent().IsSystem) throw new UnauthorizedAccessException();
   // Builtin Users get 0x00101000 (SYNCHRONIZE plus limited query), the exact access
   // ProcessIdentity asks for, so unelevated clients can check this service process.
-  using(SecurityDescriptor sd=new SecurityDescriptor("D:P(A;;GA;;;SY)(A;;GA;;;BA)(A;;0x00101000;;;BU)")){
+  using(SecurityDescriptor sd=new SecurityDescriptor(QueryableByUsers)){
    if(!SetKernelObjectSecurity(GetCurrentProcess(),4,sd.Pointer)) throw new Win32Exception();
   }
  }

@@ -7,8 +7,8 @@ using System.Net.Sockets;
 using LanviTia.Core;
 
 var origin = args.FirstOrDefault() ?? Environment.GetEnvironmentVariable("LANVITIA_ORIGIN");
-if (!await Step("origin", () => Task.FromResult(ServiceClient.ValidateOrigin(origin).ToString()))) { return 2; }
-var service = new Uri(origin!);
+Uri service = null!;
+if (!await Step("origin", () => Task.FromResult((service = ServiceClient.ValidateOrigin(origin)).ToString()))) { return 2; }
 using var client = new ServiceClient(origin!);
 var email = $"example-{Guid.NewGuid():N}"[..20] + "@example.org";
 char[] Password() => "example password".ToCharArray();
