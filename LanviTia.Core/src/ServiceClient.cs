@@ -19,11 +19,10 @@ public sealed partial class ServiceClient : IDisposable, IEnrollmentApi
     public ServiceClient(string origin, HttpMessageHandler? handler = null)
     {
         this.origin = ValidateOrigin(origin);
-        var h = handler;
         // Only the default handler gets these settings; a caller's handler is used as given, and
         // the HttpClient owns and disposes it either way because disposeHandler is true.
-        if (handler is null) { h = new SocketsHttpHandler { AllowAutoRedirect = false, UseProxy = false, ConnectTimeout = TimeSpan.FromSeconds(10) }; }
-        client = new HttpClient(h, disposeHandler: true) { Timeout = TimeSpan.FromSeconds(25) };
+        handler ??= new SocketsHttpHandler { AllowAutoRedirect = false, UseProxy = false, ConnectTimeout = TimeSpan.FromSeconds(10) };
+        client = new HttpClient(handler, disposeHandler: true) { Timeout = TimeSpan.FromSeconds(25) };
     }
 
     public static Uri ValidateOrigin(string? value)

@@ -83,8 +83,8 @@ public sealed class ServiceEnrollmentManager
             }
             return value;
         }
-        var value2 = Guid.NewGuid().ToString();
-        state.PendingOperations.Add(key, value2);
+        var created = Guid.NewGuid().ToString();
+        state.PendingOperations.Add(key, created);
         try
         {
             await store.SaveAsync(origin, account, state, ct).ConfigureAwait(false);
@@ -94,7 +94,7 @@ public sealed class ServiceEnrollmentManager
             state.PendingOperations.Remove(key);
             throw;
         }
-        return value2;
+        return created;
     }
 
     private async Task Clear(DeviceState state, string account, string key, string id, CancellationToken ct)
@@ -103,7 +103,7 @@ public sealed class ServiceEnrollmentManager
         // restored.
         if (state.PendingOperations.TryGetValue(key, out var current) && current == id)
         {
-            _ = state.PendingOperations.Remove(key);
+            state.PendingOperations.Remove(key);
             try
             {
                 await store.SaveAsync(origin, account, state, ct).ConfigureAwait(false);
