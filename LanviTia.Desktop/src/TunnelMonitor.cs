@@ -74,7 +74,6 @@ internal sealed class TunnelMonitor(
             }
         }
         Task<ServiceReadyLease>? refresh = null;
-        var renewing = false;
         var path = false;
         var everConnected = false;
         var retry = false;
@@ -144,7 +143,7 @@ internal sealed class TunnelMonitor(
                     }
                 }
                 if (refresh == null && ticks() >= nextRefresh)
-                    refresh = Refresh(renewing = active.RenewalDue());
+                    refresh = Refresh(active.RenewalDue());
                 using (var deadline = Deadline())
                 {
                     var status = await client.StatusAsync(deadline.Token)

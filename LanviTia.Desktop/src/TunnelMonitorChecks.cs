@@ -39,7 +39,7 @@ internal static class TunnelMonitorChecks
             "control retry is delayed, not a request loop");
         // The outcome depends on status and code together: 503 with "forbidden" and 401 with
         // "busy" are terminal, while 429 "rate_limited" is transient.
-        foreach (var row in new[] {
+        foreach (var (status, code, transient) in new[] {
             (503, "service_error", true),
             (502, "internal_error", true),
             (429, "rate_limited", true),
@@ -51,12 +51,12 @@ internal static class TunnelMonitorChecks
         })
         {
             using var api = new ServiceClient("https://example.invalid",
-                new ReplyHandler(row.Item1, row.Item2));
+                new ReplyHandler(status, code));
             ServiceException? failure = null;
             try { await api.MeAsync(new string('A', 43)); }
             catch (ServiceException exception) { failure = exception; }
-            check(failure?.HttpStatus == row.Item1 && TunnelMonitor.Transient(failure) == row.Item3,
-                "real HTTP parser and retry classification agree for " + row.Item1 + "/" + row.Item2);
+            check(failure?.HttpStatus == status && TunnelMonitor.Transient(failure) == transient,
+                "real HTTP parser and retry classification agree for " + status + "/" + code);
         }
         // The reply's RequestMessage names another host, so the response came from a different
         // origin despite its transient 503.
@@ -236,13 +236,13 @@ internal static class TunnelMonitorChecks
         futureHandshake.Client.Handshake = () => (ulong)futureHandshake.Now.AddMinutes(1).ToUnixTimeSeconds();
         await Expect(futureHandshake, "connection_timeout");
         check(!futureHandshake.Observed.Any(o => o.Connected), "future handshake cannot prove a connection");
-        // Example: at wall time cp+1s with 9000 ms of monotonic time elapsed, the wall clock
-        // leaves 9 s and the monotonic clock 1 s, so 1 s remains. At cp+10s the wall clock leaves
-        // zero.
-        var cp = DateTimeOffset.UtcNow;
-        var deadline = new ServiceLeaseDeadline(cp.AddSeconds(10), cp, 0);
-        check(deadline.Remaining(cp.AddSeconds(1), 9000) <= TimeSpan.FromSeconds(1)
-            && deadline.Remaining(cp.AddSeconds(10), 1000) == TimeSpan.Zero,
+        // Example: at wall time accepted+1s with 9000 ms of monotonic time elapsed, the wall clock
+        // leaves 9 s and the monotonic clock 1 s, so 1 s remains. At accepted+10s the wall clock
+        // leaves zero.
+        var accepted = DateTimeOffset.UtcNow;
+        var deadline = new ServiceLeaseDeadline(accepted.AddSeconds(10), accepted, 0);
+        check(deadline.Remaining(accepted.AddSeconds(1), 9000) <= TimeSpan.FromSeconds(1)
+            && deadline.Remaining(accepted.AddSeconds(10), 1000) == TimeSpan.Zero,
             "I/O cancellation uses the earlier wall or monotonic lease deadline");
 
         // A normal completion throws a plain Exception, which this catch does not take, so it

@@ -67,9 +67,9 @@ internal static class WindowsBrokerUpgrade {
     LaunchPlan legacy = Plan(() => false);
     LaunchPlan service = Plan(() => true);
     check(!legacy.Service && legacy.Pipe.StartsWith("LanviTia-")
-      && !LanviTia.WindowsService.ServiceProtocol.DataPipe(legacy.Pipe),
+      && !ServiceProtocol.DataPipe(legacy.Pipe),
       "legacy OTA without SCM service retains isolated broker protocol");
-    check(service.Service && LanviTia.WindowsService.ServiceProtocol.DataPipe(service.Pipe),
+    check(service.Service && ServiceProtocol.DataPipe(service.Pipe),
       "service installation keeps authenticated service protocol");
     bool failed = false;
     try { _ = Plan(() => throw new UnauthorizedAccessException()); } catch (UnauthorizedAccessException) { failed = true; }

@@ -52,7 +52,7 @@ public sealed class WindowsRuntimeFiles {
       wintun = OpenVerified(WintunPath, wintunHash);
       // The service binary hash is fixed here rather than supplied through the constructor.
       service = OpenVerified(Path.Combine(AppContext.BaseDirectory, "LanviTia.Service.exe"),
-        "e462edd7a4e4c80193a3567b28fcf52c15bf7f2b55fef5556e4057032b932ec5");
+        WindowsServiceIdentity.Sha256);
       return new HeldFiles(helper, wintun, service);
     } catch {
       helper?.Dispose();
@@ -109,9 +109,9 @@ public sealed class WindowsRuntimeFiles {
           || !document.TryGetProperty("private_key", out JsonElement priv)
           || !document.TryGetProperty("public_key", out JsonElement pub)
           || priv.ValueKind != JsonValueKind.String || pub.ValueKind != JsonValueKind.String) throw new Exception();
-      string id = priv.GetString()!; string publicKey = pub.GetString()!;
-      if (!Key(id) || !Key(publicKey)) throw new Exception();
-      return (id, publicKey);
+      string privateKey = priv.GetString()!; string publicKey = pub.GetString()!;
+      if (!Key(privateKey) || !Key(publicKey)) throw new Exception();
+      return (privateKey, publicKey);
     } catch (OperationCanceledException) when (ct.IsCancellationRequested) {
       // Kill errors are ignored, for example when the process has already exited.
       try { process.Kill(entireProcessTree: true); } catch {}

@@ -213,17 +213,17 @@ internal static class WindowsVpnPreparationChecks {
               "privileges", "pin", "policy", "open", "create",
               "version", "close-probe", "unload", "unpin"
             }), "installation prepares and releases only its own test adapter while files are pinned");
-    foreach (var failure in new[] {
+    foreach (var (failure, result) in new[] {
       (new Fake { Admin = false }, WindowsVpnPreparation.PermissionDenied),
       (new Fake { Trust = false }, WindowsVpnPreparation.UntrustedInstall),
       (new Fake { Policy = false }, WindowsVpnPreparation.PolicyBlocked),
       (new Fake { Network = false }, WindowsVpnPreparation.NetworkUnavailable),
       (new Fake { Open = false }, WindowsVpnPreparation.DriverFailed)
     }) {
-      check(WindowsVpnPreparation.Run(failure.Item1) == failure.Item2 &&
-              !failure.Item1.Events.Contains("create"),
+      check(WindowsVpnPreparation.Run(failure) == result &&
+              !failure.Events.Contains("create"),
             "preparation prerequisite failure has fixed result and cannot create an adapter: " +
-              failure.Item2.ToString());
+              result.ToString());
     }
     environment = new Fake { Create = false };
     check(WindowsVpnPreparation.Run(environment) ==

@@ -52,7 +52,7 @@ internal sealed class ProcessIdentity:IDisposable{
   if(pid<=0)throw new InvalidDataException();Handle=OpenProcess(0x00101000,false,pid);if(Handle.IsInvalid){Handle.Dispose();throw new Win32Exception();}
   try{Pid=pid;StringBuilder name=new StringBuilder(32768);int size=name.Capacity;if(!QueryFullProcessImageNameW(Handle,0,name,ref size))throw new Win32Exception();
    Image=Path.GetFullPath(name.ToString());if(!string.Equals(Image,Path.GetFullPath(expectedImage),StringComparison.OrdinalIgnoreCase))throw new UnauthorizedAccessException();
-   long exit,k,u;if(!GetProcessTimes(Handle,out Created,out exit,out k,out u))throw new Win32Exception();
+   long exit,kernel,user;if(!GetProcessTimes(Handle,out Created,out exit,out kernel,out user))throw new Win32Exception();
    // These stay empty and 0 when inspectToken is false.
    Sid="";Session=0;
    if(inspectToken){
@@ -191,7 +191,7 @@ internal static class ServiceProtocol
     internal static string ParseStart(string? line)
     {
         if(line==null||!line.StartsWith("LANVITIA/1 START ",StringComparison.Ordinal)||!Id(line.Substring("LANVITIA/1 START ".Length)))throw new InvalidDataException();
-        string name=Prefix+line.Substring("LANVITIA/1 START ".Length);return name;
+        return Prefix+line.Substring("LANVITIA/1 START ".Length);
     }
     internal static string Start(string name)
     {
