@@ -18,7 +18,7 @@ internal sealed class ServiceHost : ServiceBase
 	bool stopping,starting;
 	internal ServiceHost()
 	{
-		ServiceName="LanviTiaTunnelService";
+		ServiceName=ServiceProtocol.Name;
 		CanStop=true;
 		CanShutdown=true;
 		AutoLog=false;
@@ -30,7 +30,7 @@ internal sealed class ServiceHost : ServiceBase
 		InstalledPaths.CheckTree(default(CancellationToken));
 		using(ServiceControl service=ServiceControl.Open(0u,false)){service.Validate();}
 		ProcessIdentity.AllowQueryOfOwnService();
-		pipe=NativePipe.CreateServer("LanviTia.Service.Control.v1","O:SYG:SYD:P(A;;FA;;;SY)(A;;0x0012019b;;;BU)");
+		pipe=NativePipe.CreateServer(ServiceProtocol.Pipe,"O:SYG:SYD:P(A;;FA;;;SY)(A;;0x0012019b;;;BU)");
 		accept=AcceptAsync();
 	}
 	async Task AcceptAsync()
@@ -74,7 +74,7 @@ internal sealed class ServiceHost : ServiceBase
 				// the same pid for the request to count as its own.
 				if(sender.Exited||NativePipe.ClientPid(channel)!=sender.Pid)throw new UnauthorizedAccessException();
 				if(line=="LANVITIA/1 PING"){await reply.SendAndConfirmAsync("LANVITIA/1 READY",timeout.Token).ConfigureAwait(false);finished=true;return;}
-				string relative=ServiceProtocol.ParseStart(line);
+				string dataPipe=ServiceProtocol.ParseStart(line);
 				// The starting flag holds the single slot while the job is built outside the lock,
 				// so a second request gets service_busy.
 				lock(gate)
@@ -90,7 +90,7 @@ internal sealed class ServiceHost : ServiceBase
 				{
 					await reply.SendAndConfirmAsync("LANVITIA/1 ERROR service_busy",timeout.Token).ConfigureAwait(false);finished=true;return;
 				}
-				child=new BrokerJob(sender,relative,timeout.Token);
+				child=new BrokerJob(sender,dataPipe,timeout.Token);
 				// The job now owns the identity; clearing it stops the finally block disposing it.
 				sender=null;
 				lock(gate)
@@ -219,11 +219,11 @@ internal sealed class ServiceHost : ServiceBase
 				return ServiceControl.Install()?10:11;
 			}
 			if(args[0]=="--stop")
-				using(ServiceControl service=ServiceControl.Open(32u,true))return service==null?0:service.StopAndWait();
+				using(ServiceControl service=ServiceControl.Open(ServiceControl.Stop,true))return service==null?0:service.StopAndWait();
 			if(args[0]=="--start")
-				using(ServiceControl service=ServiceControl.Open(16u,false)){service.EnsureRunning(CancellationToken.None);return 0;}
+				using(ServiceControl service=ServiceControl.Open(ServiceControl.Start,false)){service.EnsureRunning(CancellationToken.None);return 0;}
 			if(args[0]=="--remove")
-				using(ServiceControl service=ServiceControl.Open(65536u,true))
+				using(ServiceControl service=ServiceControl.Open(ServiceControl.Delete,true))
 				{
 					if(service!=null)service.Remove();
 					return 0;
