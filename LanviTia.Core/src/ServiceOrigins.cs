@@ -22,7 +22,7 @@ public interface IEnrollmentApi {
     Task<ServiceEnrollment> EnrollmentAsync(string token, string id, CancellationToken cancellation = default);
 }
 public sealed class WindowsUpdateClient : IDisposable { private readonly HttpClient client;private readonly byte[] key;private readonly int code;private readonly string version;
- public static readonly Uri ManifestUri=new("https://update.service.example/v1/app-updates/windows");
+ public static readonly Uri ManifestUri=new(ServiceOrigins.Updates+"/v1/app-updates/windows");
  public WindowsUpdateClient(byte[] publicSpki,int currentCode,string currentVersion):this(publicSpki,currentCode,currentVersion,new SocketsHttpHandler{AllowAutoRedirect=false,UseProxy=false,UseCookies=false,AutomaticDecompression=DecompressionMethods.None}){}
  /// <summary>
  /// Cloning the key keeps later changes to the caller's array out.
@@ -31,12 +31,12 @@ public sealed class WindowsUpdateClient : IDisposable { private readonly HttpCli
  /// <summary>
  /// The 30-second cap is linked to the caller's token.
  /// </summary>
- public async Task<(WindowsUpdateManifest Manifest,byte[] Json)> CheckAsync(CancellationToken ct=default){using var timeout=CancellationTokenSource.CreateLinkedTokenSource(ct);timeout.CancelAfter(TimeSpan.FromSeconds(30));ct=timeout.Token;using var response=await client.GetAsync(ManifestUri,HttpCompletionOption.ResponseHeadersRead,ct);RequireResponse(response,ManifestUri);byte[] b=await ReadBounded(response.Content,32*1024,ct);return (WindowsUpdateManifest.Verify(b,key,code,version),b);}
+ public async Task<(WindowsUpdateManifest Manifest,byte[] Json)> CheckAsync(CancellationToken ct=default){using var timeout=CancellationTokenSource.CreateLinkedTokenSource(ct);timeout.CancelAfter(TimeSpan.FromSeconds(30));ct=timeout.Token;using var response=await client.GetAsync(ManifestUri,HttpCompletionOption.ResponseHeadersRead,ct);RequireResponse(response,ManifestUri);byte[] b=await ReadBounded(response.Content,WindowsUpdateManifest.ManifestLimit,ct);return (WindowsUpdateManifest.Verify(b,key,code,version),b);}
  /// <summary>
  /// Each version part is 0 to 999 with no leading zeros. Size must be 1 byte to 180 MiB
  /// (188,743,680 bytes).
  /// </summary>
- public async Task DownloadAsync(WindowsUpdateManifest manifest,Stream destination,IProgress<long>? progress=null,CancellationToken ct=default){if(manifest.DownloadPath!="/downloads/LanviTia-Windows-"+manifest.Version+"-preview-x64.zip"||!Regex.IsMatch(manifest.Version,"^(0|[1-9][0-9]{0,2})\\.(0|[1-9][0-9]{0,2})\\.(0|[1-9][0-9]{0,2})$")||manifest.SizeBytes is <1 or >180*1024*1024||!Regex.IsMatch(manifest.Sha256,"^[0-9a-f]{64}$"))throw new ServiceException("invalid_update_manifest");using var timeout=CancellationTokenSource.CreateLinkedTokenSource(ct);timeout.CancelAfter(TimeSpan.FromMinutes(10));ct=timeout.Token;var uri=new Uri(ManifestUri,manifest.DownloadPath);
+ public async Task DownloadAsync(WindowsUpdateManifest manifest,Stream destination,IProgress<long>? progress=null,CancellationToken ct=default){if(manifest.DownloadPath!="/downloads/LanviTia-Windows-"+manifest.Version+"-preview-x64.zip"||!Regex.IsMatch(manifest.Version,"^(0|[1-9][0-9]{0,2})\\.(0|[1-9][0-9]{0,2})\\.(0|[1-9][0-9]{0,2})$")||manifest.SizeBytes is <1 or >WindowsUpdateManifest.ArchiveLimit||!Regex.IsMatch(manifest.Sha256,"^[0-9a-f]{64}$"))throw new ServiceException("invalid_update_manifest");using var timeout=CancellationTokenSource.CreateLinkedTokenSource(ct);timeout.CancelAfter(TimeSpan.FromMinutes(10));ct=timeout.Token;var uri=new Uri(ManifestUri,manifest.DownloadPath);
  using var response=await client.GetAsync(uri,HttpCompletionOption.ResponseHeadersRead,ct);RequireResponse(response,uri);if(response.Content.Headers.ContentLength is {} length&&length!=manifest.SizeBytes)throw new ServiceException("invalid_update_archive");
  // Size is checked before each write, so destination never receives more than SizeBytes bytes.
  // Bytes written before a failure stay there.

@@ -39,7 +39,7 @@ public static class WindowsUpdateArchive
         {
             // Seeking is needed to read the length. The destination must not exist, so extracted
             // files never mix with older ones.
-            if (!source.CanSeek || source.Length is < 1 or > 180L * 1024 * 1024 || Directory.Exists(destination)) throw new();
+            if (!source.CanSeek || source.Length is < 1 or > WindowsUpdateManifest.ArchiveLimit || Directory.Exists(destination)) throw new();
             using var archive = new ZipArchive(source, ZipArchiveMode.Read, true);
             if (archive.Entries.Count is < 4 or > 4096) throw new();
             var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);

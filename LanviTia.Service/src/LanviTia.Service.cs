@@ -106,7 +106,6 @@ internal sealed class ServiceHandle : SafeHandleZeroOrMinusOneIsInvalid {
 }
 
 internal sealed class ServiceControl : IDisposable {
- const string Name="LanviTiaTunnelService";
  const string Display="LanviTia VPN";
  internal const uint Query=0x00020005, Start=0x0010, Stop=0x0020, Delete=0x00010000;
  /// <summary>
@@ -148,7 +147,7 @@ internal sealed class ServiceControl : IDisposable {
   using(ServiceHandle manager=OpenSCManagerW(null,null,1)) {
    if(manager.IsInvalid) throw new Win32Exception();
    // Query is always added because Validate reads config and security.
-   ServiceHandle h=OpenServiceW(manager,Name,Query|access);
+   ServiceHandle h=OpenServiceW(manager,ServiceProtocol.Name,Query|access);
    if(h.IsInvalid){ int error=Marshal.GetLastWin32Error(); h.Dispose(); if(error==1060 && missingAllowed) return null; throw new Win32Exception(error); }
    var result=new ServiceControl(h);
    try { result.Validate(); return result; } catch { result.Dispose(); throw; }
@@ -161,7 +160,7 @@ internal sealed class ServiceControl : IDisposable {
    if(manager.IsInvalid) throw new Win32Exception();
    // Type argument reuses Start's value 0x10 (own process), which Validate demands; start type 2
    // is automatic.
-   ServiceHandle h=CreateServiceW(manager,Name,Display,0xF01FF,Start,2,1,Command,null,IntPtr.Zero,null,"LocalSystem",null);
+   ServiceHandle h=CreateServiceW(manager,ServiceProtocol.Name,Display,0xF01FF,Start,2,1,Command,null,IntPtr.Zero,null,"LocalSystem",null);
    if(h.IsInvalid){ h.Dispose(); throw new Win32Exception(); }
    using(var control=new ServiceControl(h)) {
     try {
